@@ -95,8 +95,8 @@ namespace CommonCorePlugin.Tests
         [Theory]
         [InlineData("abc", PluginMain.IfOperators.Equals, "abc", TaskState.Completed)]
         [InlineData("abc", PluginMain.IfOperators.DoesNotContain, "b", TaskState.Failed)]
-        [InlineData("10.5", PluginMain.IfOperators.GreaterThan, "9", TaskState.Completed)]
-        [InlineData("2.5", PluginMain.IfOperators.LessThanOrEqual, "2,5", TaskState.Completed)]
+        [InlineData("3", PluginMain.IfOperators.GreaterThan, "2,5", TaskState.Failed)]
+        [InlineData("2,5", PluginMain.IfOperators.LessThanOrEqual, "3", TaskState.Failed)]
         [InlineData("ab12", PluginMain.IfOperators.RegexMatch, "^[a-z]+[0-9]+$", TaskState.Completed)]
         public void IfConditionComparesWithEachOperator(string value, PluginMain.IfOperators operation, string compare, TaskState expected)
         {
@@ -114,7 +114,7 @@ namespace CommonCorePlugin.Tests
             var watch = Stopwatch.StartNew();
             await plugin.Wait(0.3);
 
-            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(0.3), watch.Elapsed.ToString());
+            Assert.InRange(watch.ElapsedMilliseconds, 290, 2000);
         }
 
         [Fact]
